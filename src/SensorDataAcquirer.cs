@@ -78,7 +78,7 @@ namespace BW_CE30_DS_V0._0._0
         public void Close()
         {
             flagRunning = false;
-            if (readThread != null && readThread != Thread.CurrentThread) readThread.Join();
+            if (readThread != null) readThread.Join();
             readThread = null;
             serialPort.Close();
         }
