@@ -1,5 +1,6 @@
 using MahApps.Metro.Controls;  //For MetroWindow
 
+using System;
 using System.Threading;
 using System.Windows;
 
@@ -49,10 +50,15 @@ namespace BW_CE30_DS_V0._0._0
 
         private byte ReadResponse()
         {
-            // Waits, as MainWindow.CheckResponse does, until the acquirer has queued a byte, and
-            // takes that first byte as the reply.
-            while (MainWindow.MainDataAcquirer.SerialPortReadBuffer.Count <= 0) { }
-            return MainWindow.MainDataAcquirer.SerialPortReadBuffer.Dequeue();
+            // Waits, as MainWindow.CheckResponse does, up to 2 s until the acquirer has queued a
+            // byte, and takes that first byte as the reply. 0x00 stands for no reply.
+            DateTime tLimit = DateTime.Now.AddSeconds(2);
+            while (MainWindow.MainDataAcquirer.SerialPortReadBuffer.Count <= 0)
+            {
+                if (DateTime.Now > tLimit) return 0x00;
+                Thread.Sleep(10);
+            }
+            lock (MainWindow.MainDataAcquirer.SerialPortReadBuffer) return MainWindow.MainDataAcquirer.SerialPortReadBuffer.Dequeue();
         }
     }
 }

@@ -150,15 +150,21 @@ namespace BW_CE30_DS_V0._0._0
                             if ((string)keyCom.GetValue(sName) == strPort)
                             {
                                 // The chosen port is still present, so nothing changes.
+                                keyCom.Close();
                                 return IntPtr.Zero;
                             }
                         }
                         cmbPort.Items.Clear();
                         strPort = string.Empty;
+                        // A running test is ended as Stop ends it, except that no shutdown
+                        // command goes to the vanished port.
+                        if (flagCOM) MainDataAcquirer.Close();
+                        flagCOM = false;
                         btnStart.Content = WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "开始测试" : "Start";
                         ShowOrHideComponent(true);
                         MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "串口断开, 请查看!" : "Serial Port has been disconnected, please check!", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
+                    keyCom?.Close();
                     break;
             }
             return IntPtr.Zero;
@@ -179,8 +185,9 @@ namespace BW_CE30_DS_V0._0._0
                 dtgdData.ScrollIntoView(dtgdData.SelectedItem, null);
             })
             );
-            // This append runs on the thread that raised the event, not through the dispatcher.
-            if (flagRecord) dp_Record.Add(dp);
+            // This append runs on the thread that raised the event, not through the dispatcher, so
+            // it shares a lock with the writing of the file.
+            lock (dp_Record) if (flagRecord) dp_Record.Add(dp);
         }
 
         private void Btn_Click_Start(object sender, RoutedEventArgs e)
@@ -204,11 +211,12 @@ namespace BW_CE30_DS_V0._0._0
                     roi_Depth = 400;
                 }
 
-                // The ROI view (box unchecked) needs a non-zero width.
+                // The ROI view (box unchecked) needs a non-zero width, so the box is checked and the
+                // next Start runs in single-point view.
                 if (roi_Width == 0 && flagDisplayMode)  //模式判断
                 {
                     MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "ROI宽度为零时不能开启避障模式，请重新设定!" : "The ROI Width cannot be 0 in avoiding mode, please reset!", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    ckbDisplayMode.IsChecked = false;
+                    ckbDisplayMode.IsChecked = true;
                     return;
                 }
                 if (strPort == string.Empty)
@@ -232,7 +240,7 @@ namespace BW_CE30_DS_V0._0._0
                     // command has the same bytes as the one sent.
                     MainDataAcquirer.SendCommand(GenerateCommand(mode, fps, roi_Width, roi_Depth));
                     WinLanguage.CMDSent = GenerateCommand(mode, fps, roi_Width, roi_Depth);
-                    // Blocks until the sensor sends at least one byte.
+                    // Blocks until the sensor sends at least one byte, or for 2 s.
                     if (CheckResponse())  //wait for response from lidar
                     {
                         flagCOM = true;
@@ -317,7 +325,10 @@ namespace BW_CE30_DS_V0._0._0
                     using (var sw = new StreamWriter(fs))
                     {
                         // One line per pack: distance, a tab, then degree.
-                        foreach (SensorDataPack dp in dp_Record) sw.WriteLine(dp.DistN + "\t" + dp.DegreeN);
+                        lock (dp_Record)
+                        {
+                            foreach (SensorDataPack dp in dp_Record) sw.WriteLine(dp.DistN + "\t" + dp.DegreeN);
+                        }
                     }
                 }
             }
@@ -455,6 +466,7 @@ namespace BW_CE30_DS_V0._0._0
                     string serial = (string)keyCom.GetValue(sName);
                     cmbPort.Items.Add(serial);
                 }
+                keyCom.Close();
             }
         }
 
@@ -845,10 +857,20 @@ namespace BW_CE30_DS_V0._0._0
 
         private bool CheckResponse()
         {
-            // Waits with no time limit until the acquirer has queued a byte. Only that first byte
-            // is taken as the reply.
-            while (MainDataAcquirer.SerialPortReadBuffer.Count <= 0) { }
-            byte recvData = MainDataAcquirer.SerialPortReadBuffer.Dequeue();
+            // Waits up to 2 s until the acquirer has queued a byte. Only that first byte is taken as
+            // the reply; it is taken under the lock the acquirer fills the buffer with.
+            DateTime tLimit = DateTime.Now.AddSeconds(2);
+            while (MainDataAcquirer.SerialPortReadBuffer.Count <= 0)
+            {
+                if (DateTime.Now > tLimit)
+                {
+                    MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "CE30无响应!" : "No response from CE30", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return false;
+                }
+                Thread.Sleep(10);
+            }
+            byte recvData;
+            lock (MainDataAcquirer.SerialPortReadBuffer) recvData = MainDataAcquirer.SerialPortReadBuffer.Dequeue();
             switch (recvData)
             {
                 case 0x90:
