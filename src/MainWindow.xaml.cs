@@ -773,7 +773,7 @@ namespace BW_CE30_DS_V0._0._0
             lblX5.Margin = tk;
 
             ln0040.Y1 = ln0040.Y2 = h - Y_Margin_Bot;
-            ln0040.X2 = X_Length + 30;
+            ln0040.X2 = X_Length + X_Margin;
 
             ln0004.Y1 = h - Y_Margin_Bot;
 
