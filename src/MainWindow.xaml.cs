@@ -817,7 +817,7 @@ namespace BW_CE30_DS_V0._0._0
 
         private int[] ToningRainbow(double threshold, double v)
         {
-            int[] data = new int[3];
+            int[] data;
             // Above the threshold the colour is fixed green. Otherwise red falls and green rises
             // with v, which stays within 0..255 when v is between 0 and the threshold of 250.
             if (v > threshold)
