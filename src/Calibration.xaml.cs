@@ -1,6 +1,5 @@
 using MahApps.Metro.Controls;  //For MetroWindow
 
-using System;
 using System.Threading;
 using System.Windows;
 
@@ -32,11 +31,12 @@ namespace BW_CE30_DS_V0._0._0
             Thread.Sleep(100);
             MainWindow.MainDataAcquirer.EmptyBuffer();
             MainWindow.MainDataAcquirer.SendCommand(new byte[] { 0xAA, 0x55, 0x5A, 0x00, 0x00, 0x00, 0x00, 0x00 }); //Calibration CMD
-            byte recvCalibration = ReadResponse();
+            // 0x00 stands for no reply.
+            byte recvCalibration = MainWindow.MainDataAcquirer.ReadResponse() ?? 0x00;
 
             MainWindow.MainDataAcquirer.EmptyBuffer();
             MainWindow.MainDataAcquirer.SendCommand(WinLanguage.CMDSent); //Start CMD
-            byte recvStart = ReadResponse();
+            byte recvStart = MainWindow.MainDataAcquirer.ReadResponse() ?? 0x00;
 
             WinLanguage.IsCheckingResponse = false;
 
@@ -46,19 +46,6 @@ namespace BW_CE30_DS_V0._0._0
                 txbcResult.Text = (WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "启动异常: " : "Failed to activate CE30:") + recvStart.ToString("X2");
             else
                 txbcResult.Text = WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "校正完成!" : "Calibration done!";
-        }
-
-        private byte ReadResponse()
-        {
-            // Waits, as MainWindow.CheckResponse does, up to 2 s until the acquirer has queued a
-            // byte, and takes that first byte as the reply. 0x00 stands for no reply.
-            DateTime tLimit = DateTime.Now.AddSeconds(2);
-            while (MainWindow.MainDataAcquirer.SerialPortReadBuffer.Count <= 0)
-            {
-                if (DateTime.Now > tLimit) return 0x00;
-                Thread.Sleep(10);
-            }
-            lock (MainWindow.MainDataAcquirer.SerialPortReadBuffer) return MainWindow.MainDataAcquirer.SerialPortReadBuffer.Dequeue();
         }
     }
 }

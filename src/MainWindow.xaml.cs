@@ -857,20 +857,13 @@ namespace BW_CE30_DS_V0._0._0
 
         private bool CheckResponse()
         {
-            // Waits up to 2 s until the acquirer has queued a byte. Only that first byte is taken as
-            // the reply; it is taken under the lock the acquirer fills the buffer with.
-            DateTime tLimit = DateTime.Now.AddSeconds(2);
-            while (MainDataAcquirer.SerialPortReadBuffer.Count <= 0)
+            // Waits up to 2 s for the reply. Only its first byte is taken.
+            byte? recvData = MainDataAcquirer.ReadResponse();
+            if (recvData == null)
             {
-                if (DateTime.Now > tLimit)
-                {
-                    MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "CE30无响应!" : "No response from CE30", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    return false;
-                }
-                Thread.Sleep(10);
+                MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "CE30无响应!" : "No response from CE30", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return false;
             }
-            byte recvData;
-            lock (MainDataAcquirer.SerialPortReadBuffer) recvData = MainDataAcquirer.SerialPortReadBuffer.Dequeue();
             switch (recvData)
             {
                 case 0x90:
@@ -892,7 +885,7 @@ namespace BW_CE30_DS_V0._0._0
                     MessageBox.Show(WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "Lidar异常(0x94)!" : "Error(0x94)", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return false;
                 default:
-                    MessageBox.Show((WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "启动异常: " : "Failed to activate CE30:") + recvData.ToString("X2"), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show((WinLanguage.CurrentLanguage == WinLanguage.LanguageType.Chinese ? "启动异常: " : "Failed to activate CE30:") + recvData.Value.ToString("X2"), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return false;
             }
         }

@@ -70,6 +70,21 @@ namespace BW_CE30_DS_V0._0._0
             }
         }
 
+        /// <summary>
+        /// Waits up to 2 s until a byte is queued and takes it as the reply to a command.
+        /// </summary>
+        /// <returns>null when no byte came</returns>
+        public byte? ReadResponse()
+        {
+            DateTime tLimit = DateTime.Now.AddSeconds(2);
+            while (SerialPortReadBuffer.Count <= 0)
+            {
+                if (DateTime.Now > tLimit) return null;
+                Thread.Sleep(10);
+            }
+            lock (SerialPortReadBuffer) return SerialPortReadBuffer.Dequeue();
+        }
+
         public void SendCommand(byte[] cmd)
         {
             if (serialPort.IsOpen) serialPort.Write(cmd, 0, cmd.Length);

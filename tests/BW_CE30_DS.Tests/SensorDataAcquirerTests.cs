@@ -58,6 +58,8 @@ namespace BW_CE30_DS.Tests
                     byte[] received = new byte[cmd.Length];
                     await Task.Run(() => { int n = 0; while (n < cmd.Length) n += sensor.Read(received, n, cmd.Length - n); }).WaitAsync(TimeSpan.FromSeconds(2));
                     Assert.Equal(cmd, received);
+                    // A silent sensor ends the wait for the reply instead of hanging it.
+                    Assert.Null(acquirer.ReadResponse());
 
                     // The sensor accepts and starts streaming at once: the reply and the frame
                     // behind it stay in the buffer for CheckResponse.
@@ -68,6 +70,7 @@ namespace BW_CE30_DS.Tests
                     Thread.Sleep(100);
                     Assert.Equal(reply, acquirer.SerialPortReadBuffer.ToArray());
                     Assert.Equal(0, events);
+                    Assert.Equal((byte)0x90, acquirer.ReadResponse());
                 }
                 finally
                 {
